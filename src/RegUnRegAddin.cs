@@ -57,8 +57,8 @@ namespace RegisterAddin
 			if(messageResult == DialogResult.Yes)
 			{
 				strMessage = "";
-				// Rejected cases show their own message inside RegisterAddin, so only success is
-				// reported here.
+				// Rejected cases show their own message inside RegisterAddin (none when Office is
+				// absent), so only success is reported here.
 				if(regUnReg.RegisterAddin(bRegister))
 				{
 					if(bRegister)
@@ -86,15 +86,15 @@ namespace RegisterAddin
 
 					if(strLocation == HKLM)
 					{
-						RegistryKey currkey = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft", true);
-						createRegistry(currkey);
-						bStatus = true;
+						RegistryKey currkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft");
+						bStatus = createRegistry(currkey);
+						currkey.Close();
 					}
 					else if(strLocation == HKCU)
 					{
-						RegistryKey currkey = Registry.CurrentUser.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft", true);
-						createRegistry(currkey);
-						bStatus = true;
+						RegistryKey currkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft");
+						bStatus = createRegistry(currkey);
+						currkey.Close();
 					}
 					else if(strLocation != string.Empty)
 					{
@@ -110,19 +110,21 @@ namespace RegisterAddin
 					MessageBox.Show("Addin is not registered.", "BririRa", MessageBoxButtons.OK);
 				else if(strLocation == HKLM)
 				{
-					RegistryKey currkey = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft", true);
-					RemoveRegistry(currkey);
+					RegistryKey currkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft");
+					bStatus = RemoveRegistry(currkey);
+					currkey.Close();
 					// Remembers the hive the entry was removed from so a later /r restores it
 					// there.
-					writeLocationToFile(strLocation);
-					bStatus = true;
+					if(bStatus)
+						writeLocationToFile(strLocation);
 				}
 				else if(strLocation == HKCU)
 				{
-					RegistryKey currkey = Registry.CurrentUser.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft", true);
-					RemoveRegistry(currkey);
-					writeLocationToFile(strLocation);
-					bStatus = true;
+					RegistryKey currkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft");
+					bStatus = RemoveRegistry(currkey);
+					currkey.Close();
+					if(bStatus)
+						writeLocationToFile(strLocation);
 				}
 			}
 			return bStatus;
@@ -133,13 +135,14 @@ namespace RegisterAddin
 
 			// LocalMachine is checked before CurrentUser. If both hold the entry, HKLM is reported
 			// and only that one gets removed.
-			RegistryKey msOfficeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft");
+			RegistryKey msOfficeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft");
 			
 			if(LocateRegistry(msOfficeKey))
 				strLocation = HKLM;
 			else
 			{
-				msOfficeKey = Registry.CurrentUser.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft");
+				msOfficeKey.Close();
+				msOfficeKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft");
 				if(LocateRegistry(msOfficeKey))
 					strLocation = HKCU;
 			}
@@ -176,7 +179,7 @@ namespace RegisterAddin
 			return bStatus;
 		}
 
-		public void RemoveRegistry(RegistryKey msKey)
+		public bool RemoveRegistry(RegistryKey msKey)
 		{
 			try
 			{
@@ -210,31 +213,43 @@ namespace RegisterAddin
 						msOfficeKey.DeleteSubKey("Excel",false);
 					msOfficeKey.Close();
 				}
+				return true;
 			}
 			catch (Exception e)
 			{
 				MessageBox.Show("Error: " + e.Message, "BririRa", MessageBoxButtons.OK);
 			}
+			return false;
 		}
 
-		public void createRegistry(RegistryKey msKey)
+		public bool createRegistry(RegistryKey msKey)
 		{
-			// Nothing is written when Office is absent. Excel and Addins are created if missing.
-			RegistryKey msOfficeKey = msKey.OpenSubKey("Office",true);
-			if(msOfficeKey != null)
+			// Nothing is written and false is returned when Office is absent or the key can not be
+			// written. Excel and Addins are created if missing.
+			try
 			{
-				RegistryKey excelKey = msOfficeKey.CreateSubKey("Excel");
-				RegistryKey addinKey = excelKey.CreateSubKey("Addins");
-				RegistryKey regEntry = addinKey.CreateSubKey(SHIM_NAME);
-				regEntry.SetValue("Description", "BririRa OnDemand Web Services for Excel");
-				regEntry.SetValue("FriendlyName", "SIWSOnDemand");
-				// 3 asks Office to load the add-in at startup.
-				regEntry.SetValue("LoadBehavior", 3);
-				regEntry.Close();
-				addinKey.Close();
-				excelKey.Close();
-				msOfficeKey.Close();
+				RegistryKey msOfficeKey = msKey.OpenSubKey("Office",true);
+				if(msOfficeKey != null)
+				{
+					RegistryKey excelKey = msOfficeKey.CreateSubKey("Excel");
+					RegistryKey addinKey = excelKey.CreateSubKey("Addins");
+					RegistryKey regEntry = addinKey.CreateSubKey(SHIM_NAME);
+					regEntry.SetValue("Description", "BririRa OnDemand Web Services for Excel");
+					regEntry.SetValue("FriendlyName", "SIWSOnDemand");
+					// 3 asks Office to load the add-in at startup.
+					regEntry.SetValue("LoadBehavior", 3);
+					regEntry.Close();
+					addinKey.Close();
+					excelKey.Close();
+					msOfficeKey.Close();
+					return true;
+				}
 			}
+			catch (Exception e)
+			{
+				MessageBox.Show("Error: " + e.Message, "BririRa", MessageBoxButtons.OK);
+			}
+			return false;
 		}
 		public string readLocationFromFile()
 		{

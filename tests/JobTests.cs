@@ -129,20 +129,22 @@ namespace RegisterAddin.Tests
 			Assert.Equal("HKLM", File.ReadAllText(RegUnRegAddin.ADDIN_REG_FILE_NAME).Trim());
 		}
 
-		// Each case: RegisterAddin.ini's content (null: missing), whether HKCU already holds the add-in, the argument.
+		// Each case: RegisterAddin.ini's content (null: missing), the key HKCU already holds under Addins (null: none),
+		// the argument. A subkey under the add-in makes its delete fail.
 		[Theory]
-		[InlineData("HKCU", false, "/r", DialogResult.No, 1)]
-		[InlineData(null, true, "/u", DialogResult.No, 1)]
-		[InlineData("HKLM", true, "/r", DialogResult.Yes, 2)]
-		[InlineData(null, false, "/r", DialogResult.Yes, 2)]
-		[InlineData("HKCR", false, "/r", DialogResult.Yes, 2)]
-		[InlineData(null, false, "/u", DialogResult.Yes, 2)]
-		public void RefusedJobChangesNothing(string strIni, bool bRegistered, string strArg, DialogResult answer, int nBoxes)
+		[InlineData("HKCU", null, "/r", DialogResult.No, 1)]
+		[InlineData(null, RegUnRegAddin.SHIM_NAME, "/u", DialogResult.No, 1)]
+		[InlineData("HKLM", RegUnRegAddin.SHIM_NAME, "/r", DialogResult.Yes, 2)]
+		[InlineData(null, null, "/r", DialogResult.Yes, 2)]
+		[InlineData("HKCR", null, "/r", DialogResult.Yes, 2)]
+		[InlineData(null, null, "/u", DialogResult.Yes, 2)]
+		[InlineData("HKLM", RegUnRegAddin.SHIM_NAME + @"\Options", "/u", DialogResult.Yes, 2)]
+		public void RefusedJobChangesNothing(string strIni, string strAddin, string strArg, DialogResult answer, int nBoxes)
 		{
 			if(strIni != null)
 				File.WriteAllText(RegUnRegAddin.ADDIN_REG_FILE_NAME, strIni + "\n");
-			if(bRegistered)
-				Add("HKCU", RegUnRegAddin.SHIM_NAME);
+			if(strAddin != null)
+				Add("HKCU", strAddin);
 			string strBefore = State();
 			Assert.Equal(nBoxes, Run(answer, strArg));
 			Assert.Equal(strBefore, State());
