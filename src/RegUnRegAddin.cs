@@ -135,18 +135,18 @@ namespace RegisterAddin
 
 			// LocalMachine is checked before CurrentUser. If both hold the entry, HKLM is reported
 			// and only that one gets removed.
-			RegistryKey msOfficeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft");
+			RegistryKey msKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft");
 			
-			if(LocateRegistry(msOfficeKey))
+			if(LocateRegistry(msKey))
 				strLocation = HKLM;
 			else
 			{
-				msOfficeKey.Close();
-				msOfficeKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft");
-				if(LocateRegistry(msOfficeKey))
+				msKey.Close();
+				msKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft");
+				if(LocateRegistry(msKey))
 					strLocation = HKCU;
 			}
-			msOfficeKey.Close();
+			msKey.Close();
 			return strLocation;
 		}
 
