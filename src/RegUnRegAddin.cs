@@ -258,9 +258,9 @@ namespace RegisterAddin
 			{
 				// The relative name resolves against the current working directory, and only the
 				// first line is used.
-				StreamReader outFile = new StreamReader(ADDIN_REG_FILE_NAME);
-				strLocation = outFile.ReadLine();
-				outFile.Close();
+				StreamReader inFile = new StreamReader(ADDIN_REG_FILE_NAME);
+				strLocation = inFile.ReadLine();
+				inFile.Close();
 			}
 			catch(Exception)
 			{
